@@ -72,8 +72,8 @@ public static class ChoicePublicHarvester
             }
             result.SuccessfulMonths++;
             result.CheckedMonths.Add(slug);
-            foreach (ChoiceScanGame g in ChoiceCatalog.ParseMonthPage(html, slug))
-                merged[g.Name] = g;
+            foreach (ChoiceScanGame g in ChoiceHtmlParser.Extract(html, slug))
+                merged[g.Title] = g;
         }
 
         result.Games.AddRange(merged.Values);

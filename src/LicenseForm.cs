@@ -9,6 +9,9 @@ public sealed class LicenseForm : Form
 
     public static string LicensePath => Path.Combine(AppContext.BaseDirectory, LicenseFileName);
 
+    // Mono has no Control.DeviceDpi; the screen DPI stands in.
+    private new int DeviceDpi => Compat.ScreenDpi;
+
     internal static string LoadLicenseText()
     {
         try

@@ -45,15 +45,15 @@ public partial class MainForm : Form
     ToolStripStatusLabel _lblStatus = null!;
     bool _started;
 
-    public MainForm(bool startMinimized, bool forceVisible = false,
-        ProductFeatures? features = null)
+    public MainForm(bool startMinimized, bool tray = true,
+        ProductFeatures? features = null, bool forceVisible = false)
     {
         // Without an injected feature set, the installed add-ons are detected next to the
         // executable, so every add-on check in this form depends on where the app runs from.
         _features = features ?? ProductFeatures.Load(AppContext.BaseDirectory);
         LoadData();
         BuildUi();
-        BuildTray();
+        if (tray) BuildTray();
 
         // An explicit request to show the window wins over both the command-line flag and the
         // saved setting.

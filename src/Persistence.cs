@@ -51,7 +51,7 @@ namespace BirthdayReminder
             ProductFeatures features = ProductFeatures.Load(AppContext.BaseDirectory);
             string version = typeof(Program).Assembly.GetName().Version?.ToString(3) ?? "?";
             Logger.Log("App started (v" + version + ")" + (installerLaunch ? " [installer launch: window forced visible]" : minimized ? " [minimized]" : ""));
-            Application.Run(new MainForm(minimized, installerLaunch, features));
+            Application.Run(new MainForm(minimized, features: features, forceVisible: installerLaunch));
             Logger.Log("App exited.");
         }
     }
@@ -125,10 +125,10 @@ namespace BirthdayReminder
                     or System.Net.HttpStatusCode.Redirect
                     or System.Net.HttpStatusCode.RedirectMethod
                     or System.Net.HttpStatusCode.TemporaryRedirect
-                    or System.Net.HttpStatusCode.PermanentRedirect)
+                    or (System.Net.HttpStatusCode)308)
                 {
                     if (resp.Headers.Location is null)
-                        throw new HttpRequestException("The public endpoint returned an invalid redirect.", null, resp.StatusCode);
+                        throw new HttpRequestException("The public endpoint returned an invalid redirect.", null);
                     // A relative Location is resolved against the current address, e.g.
                     // "/wishlist" from a steamcommunity.com page stays on that host.
                     current = resp.Headers.Location.IsAbsoluteUri
@@ -149,6 +149,78 @@ namespace BirthdayReminder
     {
         /// <summary>User-facing text for a wishlist that cannot be read.</summary>
         public const string WishlistUnavailableMessage = "Wishlist is private or unavailable.";
+
+        /// <summary>
+        /// Reads a public wishlist: the profile XML (id, persona, privacy), the wishlist app ids,
+        /// then the store names, each only through PublicWeb.
+        /// </summary>
+        public static async Task<ReadResult> FetchWishlist(string? id64, string? vanity, CancellationToken ct)
+        {
+            string profileUrl;
+            if (SteamIdentityParser.IsValidId64(id64))
+                profileUrl = $"https://steamcommunity.com/profiles/{id64!.Trim()}/?xml=1";
+            else if (SteamIdentityParser.IsValidVanity(vanity))
+                profileUrl = $"https://steamcommunity.com/id/{vanity!.Trim()}/?xml=1";
+            else
+                return new ReadResult { State = "invalid_profile", Error = "No valid SteamID64 or vanity name is saved for this person." };
+            try
+            {
+                var root = System.Xml.Linq.XDocument.Parse(await PublicWeb.GetStringAsync(profileUrl, ct)).Root;
+                if (root?.Name.LocalName == "response" && root.Element("error") is { } error)
+                    return new ReadResult { State = "invalid_profile", Error = error.Value.Trim() };
+                string? resolved = root?.Name.LocalName == "profile" ? root.Element("steamID64")?.Value.Trim() : null;
+                if (!SteamIdentityParser.IsValidId64(resolved))
+                    return new ReadResult { State = "malformed", Error = "The Steam profile answer had no valid SteamID64." };
+                var result = new ReadResult { Id64 = resolved, Persona = root!.Element("steamID")?.Value.Trim() };
+
+                string wishlistJson = await PublicWeb.GetStringAsync(
+                    "https://api.steampowered.com/IWishlistService/GetWishlist/v1/?steamid=" + resolved, ct);
+                if (!TryParseWishlistIds(wishlistJson, out var ids))
+                {
+                    result.State = ClassifyUnavailableState(root.Element("privacyState")?.Value.Trim());
+                    result.Error = WishlistUnavailableMessage;
+                    return result;
+                }
+
+                var metadata = new List<WishlistItem>();
+                // Names are asked for at most 100 ids a request; a failed request keeps the
+                // placeholder rows and says so, while the read itself stays ok.
+                for (int start = 0; start < ids.Count; start += 100)
+                {
+                    string input = JsonSerializer.Serialize(new
+                    {
+                        ids = ids.Skip(start).Take(100).Select(appid => new { appid }),
+                        context = new { language = "english", country_code = "US" }
+                    });
+                    try
+                    {
+                        metadata.AddRange(ParseStoreItems(await PublicWeb.GetStringAsync(
+                            "https://api.steampowered.com/IStoreBrowseService/GetItems/v1/?input_json=" + Uri.EscapeDataString(input), ct)));
+                    }
+                    catch (Exception ex) when (ex is HttpRequestException or JsonException or System.IO.InvalidDataException
+                                               || (ex is OperationCanceledException && !ct.IsCancellationRequested))
+                    {
+                        result.Error = "Some titles could not be named: " + ex.Message;
+                    }
+                }
+                result.Items = MergeWishlistMetadata(ids, metadata);
+                result.Ok = true;
+                result.State = "ok";
+                return result;
+            }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                return new ReadResult { State = "cancelled", Error = "The read was cancelled." };
+            }
+            catch (Exception ex) when (ex is HttpRequestException or OperationCanceledException)
+            {
+                return new ReadResult { State = "network_error", Error = ex.Message };
+            }
+            catch (Exception ex) when (ex is JsonException or System.Xml.XmlException or System.IO.InvalidDataException)
+            {
+                return new ReadResult { State = "malformed", Error = ex.Message };
+            }
+        }
 
         /// <summary>Wishlist JSON -> ordered appid list; throws when no items array is present.</summary>
         internal static List<long> ParseWishlistIds(string json)
@@ -256,7 +328,7 @@ namespace BirthdayReminder
     /// </summary>
     public static class ChoiceHtmlParser
     {
-        static readonly System.Text.RegularExpressions.Regex ScriptRx = new System.Text.RegularExpressions.Regex(
+        internal static readonly System.Text.RegularExpressions.Regex ScriptRx = new System.Text.RegularExpressions.Regex(
             "<script[^>]*type=\"application/json\"[^>]*>(.*?)</script>",
             System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.Singleline);
         static readonly System.Text.RegularExpressions.Regex DeadlineRx = new System.Text.RegularExpressions.Regex(

@@ -494,9 +494,9 @@ public static partial class SelfTest
     {
         List<ProductFeatures> combinations = [
             ProductFeatures.CoreOnly,
-            new ProductFeatures(SteamPublicInstalled: true, HumbleChoiceInstalled: false),
-            new ProductFeatures(SteamPublicInstalled: false, HumbleChoiceInstalled: true),
-            new ProductFeatures(SteamPublicInstalled: true, HumbleChoiceInstalled: true)
+            new ProductFeatures(steamPublicInstalled: true, humbleChoiceInstalled: false),
+            new ProductFeatures(steamPublicInstalled: false, humbleChoiceInstalled: true),
+            new ProductFeatures(steamPublicInstalled: true, humbleChoiceInstalled: true)
         ];
         // The invalid Choice-only combination must render exactly like core, with no Steam or
         // Choice controls.

@@ -23,6 +23,9 @@ public class SettingsForm : Form
     private CheckBox? _chkChoicePublic;
     private CheckBox? _chkChoiceAuto;
 
+    // Mono has no Control.DeviceDpi; the screen DPI stands in.
+    private new int DeviceDpi => Compat.ScreenDpi;
+
     /// <summary>
     /// Builds every control first so LoadValues can fill them; the product checkboxes stay null
     /// unless their feature is installed.

@@ -42,11 +42,11 @@ public sealed class SteamWishlistForm : Form
     /// Choice catalog and learned store are created only when Choice columns are shown; everywhere
     /// else they are null-checked or guarded by _includeChoiceMatches.
     /// </summary>
-    public SteamWishlistForm(BirthdayEntry person, AppSettings settings, bool includeChoiceMatches)
+    public SteamWishlistForm(BirthdayEntry person, AppSettings settings, bool includeChoice = false)
     {
         _person = person;
         _settings = settings;
-        _includeChoiceMatches = includeChoiceMatches;
+        _includeChoiceMatches = includeChoice;
         if (_includeChoiceMatches)
         {
             _choiceCatalog = ChoiceCatalog.Load();
