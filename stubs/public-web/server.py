@@ -46,7 +46,7 @@ def steam_api(path, query):
     if path.rstrip("/") == "/IWishlistService/GetWishlist/v1":
         profile = find_profile("steamId64", query.get("steamid", [""])[0])
         # Steam answers an empty response object for any wishlist it will not show.
-        if profile is None or profile["privacy"] != "public":
+        if profile is None or profile["privacy"] != "public" or profile["wishlist"] is None:
             return 200, "application/json", json.dumps({"response": {}})
         items = [{"appid": appid, "priority": i, "date_added": 1767225600} for i, appid in enumerate(profile["wishlist"])]
         return 200, "application/json", json.dumps({"response": {"items": items}})
@@ -100,6 +100,7 @@ SITES = {
 
 
 class Handler(BaseHTTPRequestHandler):
+    timeout = 15
     def do_GET(self):
         host = (self.headers.get("Host") or "").split(":")[0].lower()
         url = urlsplit(self.path)
@@ -129,7 +130,9 @@ def main():
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
     context.load_cert_chain(args.cert, args.key)
     server = ThreadingHTTPServer((args.bind, args.port), Handler)
-    server.socket = context.wrap_socket(server.socket, server_side=True)
+    # The handshake runs in each request's own thread, so a client that never finishes it
+    # cannot hold up the others.
+    server.socket = context.wrap_socket(server.socket, server_side=True, do_handshake_on_connect=False)
     server.serve_forever()
 
 

@@ -4,8 +4,7 @@ using Xunit;
 
 // Paths.Root and the Windows Forms state are process-wide.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-// The self-test leaves tray-less main forms whose start-up timers would fire in later tests.
-[assembly: TestCollectionOrderer("BirthdayReminder.Tests.SelfTestLast", "BirthdayReminder.Tests")]
+[assembly: TestCollectionOrderer("BirthdayReminder.Tests.RunOrder", "BirthdayReminder.Tests")]
 
 namespace BirthdayReminder.Tests;
 
@@ -28,10 +27,18 @@ public sealed class DataRoot : IDisposable
     }
 }
 
-public sealed class SelfTestLast : ITestCollectionOrderer
+/// <summary>
+/// The public-web tests go first: under Mono, the first TLS handshake of a process that has
+/// already opened and closed many windows can take about as long as the 30-second HTTP timeout.
+/// The self-test goes last: it leaves tray-less main forms whose start-up timers would fire in
+/// later tests.
+/// </summary>
+public sealed class RunOrder : ITestCollectionOrderer
 {
+    private static readonly string[] Order = [nameof(PublicWebJobs), nameof(RuleTests), nameof(MainFormJobs), nameof(SelfTestRun)];
+
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections)
-        => collections.OrderBy(c => c.DisplayName.Contains(nameof(SelfTestRun))).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
+        => collections.OrderBy(c => Array.FindIndex(Order, name => c.DisplayName.EndsWith("." + name, StringComparison.Ordinal)));
 }
 
 public static class Harness
@@ -44,6 +51,12 @@ public static class Harness
         Assert.True(PumpUntil(() => Field<bool>(main, "_started")));
         return main;
     }
+
+    /// <summary>
+    /// Awaits work away from the Windows Forms context that earlier forms left on the test
+    /// thread, which nothing pumps while a test blocks.
+    /// </summary>
+    public static T OffUiThread<T>(Func<Task<T>> work) => Task.Run(work).GetAwaiter().GetResult();
 
     public static string Log() => File.Exists(Paths.LogFile) ? File.ReadAllText(Paths.LogFile) : "";
 
