@@ -10,6 +10,7 @@ internal static class Compat
         /// <summary>Replaces every occurrence of oldValue, compared with the given rules.</summary>
         public string Replace(string oldValue, string? newValue, StringComparison comparison)
         {
+            if (oldValue.Length == 0) throw new ArgumentException("String cannot be of zero length.", nameof(oldValue));
             var sb = new System.Text.StringBuilder(text.Length);
             int start = 0, index;
             while ((index = text.IndexOf(oldValue, start, comparison)) >= 0)

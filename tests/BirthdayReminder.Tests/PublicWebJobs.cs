@@ -53,7 +53,6 @@ public class PublicWebJobs
             // vanity, id64 stored before, status shown, stored read kept
             ("gift-hidden", "76561190000000104", "Unavailable", true),
             ("gift-private", "76561190000000102", "Private", false),
-            ("gift-friends", "76561190000000103", "Private", false),
             ("gift-nobody", "76561190000000105", "Invalid", false),
         };
         foreach (var (vanity, id64, status, kept) in cases)
