@@ -35,8 +35,8 @@ public sealed class LearnedChoiceStore
     {
         lock (MergeLock)
         {
-            // Re-read under the lock, so another instance's merge is kept.
-            var data = File.Exists(FilePath) ? DataStore.Load<LearnedChoiceData>(FilePath) : new LearnedChoiceData();
+            // Re-read under the lock, so another instance's merge is kept; a missing file loads empty.
+            var data = DataStore.Load<LearnedChoiceData>(FilePath);
             foreach (var game in games)
             {
                 data.Games.RemoveAll(old => string.Equals(old.Month, game.Month, StringComparison.OrdinalIgnoreCase)
