@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using static BirthdayReminder.Tests.Harness;
 
 namespace BirthdayReminder.Tests;
@@ -130,6 +131,31 @@ public class MainFormJobs
         Assert.Null(DataStore.Load<AppSettings>(Paths.Settings).MutedDate);
         Add(main, "Loud", DateTime.Today.AddYears(-21));
         Assert.Contains("Announced: Loud", Log());
+    }
+
+    [Fact]
+    public void OpenDataFolderAndOpenOnSteamHandExplorerTheQuotedTarget()
+    {
+        using var root = new DataRoot();
+        Paths.Root = Path.Combine(root.Dir, "my data");
+        // An explorer.exe of the test's own, first on PATH, writes each argument it gets on a line.
+        string bin = Path.Combine(root.Dir, "bin"), opened = Path.Combine(root.Dir, "opened.txt");
+        Directory.CreateDirectory(bin);
+        File.WriteAllText(Path.Combine(bin, "explorer.exe"), $"#!/bin/sh\nprintf '%s\\n' \"$@\" >> '{opened}'\n");
+        Process.Start("chmod", $"+x \"{bin}/explorer.exe\"").WaitForExit();
+        string path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+        try
+        {
+            using var main = OpenMain();
+            Modal(() => Find<Button>(main, "Settings…").PerformClick(),
+                form => { Click("Open data folder")(form); Click("Cancel")(form); });
+            Assert.True(PublicDataUi.TryGetSteamStoreUrl(2900001, out var url));
+            PublicDataUi.OpenUrl(url, main);
+            Assert.True(PumpUntil(() => File.Exists(opened) && File.ReadAllLines(opened).Length >= 2));
+            Assert.Equal([Paths.Root, url], File.ReadAllLines(opened).OrderBy(line => line, StringComparer.Ordinal));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
     }
 
     [Fact]
