@@ -83,6 +83,10 @@ public partial class MainForm : Form
     /// </summary>
     protected override void SetVisibleCore(bool value)
     {
+        // Mono ticks Windows Forms timers only once the main form has loaded, so a swallowed
+        // first show there still shows the form and at once hides it again.
+        if (value && !_allowVisible && !IsHandleCreated && Type.GetType("Mono.Runtime") != null)
+            base.SetVisibleCore(true);
         base.SetVisibleCore(_allowVisible && value);
     }
 

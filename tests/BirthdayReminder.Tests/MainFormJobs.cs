@@ -134,6 +134,21 @@ public class MainFormJobs
     }
 
     [Fact]
+    public void ATrayOnlyStartReminds()
+    {
+        using var root = new DataRoot();
+        DataStore.Save(Paths.Birthdays, new List<BirthdayEntry> { new() { Name = "Today", Month = DateTime.Today.Month, Day = DateTime.Today.Day } });
+        // Started in a process of its own, the way the Start with Windows entry starts it; the
+        // exe beside the tests, as the loaded one may be a shadow copy without its dependencies.
+        string exe = Path.Combine(AppContext.BaseDirectory, "BirthdayReminder.exe");
+        var start = new ProcessStartInfo("mono", $"\"{exe}\" --minimized") { UseShellExecute = false };
+        start.EnvironmentVariables["BIRTHDAY_REMINDER_QA_DATA_ROOT"] = root.Dir;
+        using var app = Process.Start(start)!;
+        try { Assert.True(PumpUntil(() => Log().Contains("First reminder: Today"), 20), Log()); }
+        finally { if (!app.HasExited) app.Kill(); app.WaitForExit(); }
+    }
+
+    [Fact]
     public void OpenDataFolderAndOpenOnSteamHandExplorerTheQuotedTarget()
     {
         using var root = new DataRoot();
