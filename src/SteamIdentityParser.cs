@@ -16,17 +16,17 @@ public static class SteamIdentityParser
     private static readonly Regex VanityRx = new("^[A-Za-z0-9_\\-]{2,32}$", RegexOptions.Compiled);
     /// <summary>
     /// Unanchored, so the profile part may sit anywhere in the input, including after a scheme or
-    /// subdomain.
+    /// subdomain. The id must end the path segment, so a longer number is not cut to 17 digits.
     /// </summary>
     private static readonly Regex UrlProfilesRx =
-        new(@"(?:store\.steampowered\.com/wishlist|steamcommunity\.com)/profiles/(7656119\d{10})",
+        new(@"(?:store\.steampowered\.com/wishlist|steamcommunity\.com)/profiles/(7656119\d{10})(?![^/?#])",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
     /// <summary>
     /// Tried after the profiles pattern, so a URL with a numeric Id64 path is never read as a
-    /// vanity.
+    /// vanity. The vanity must end the path segment, as the Id64 must.
     /// </summary>
     private static readonly Regex UrlVanityRx =
-        new(@"(?:store\.steampowered\.com/wishlist|steamcommunity\.com)/id/([A-Za-z0-9_\-]{2,32})",
+        new(@"(?:store\.steampowered\.com/wishlist|steamcommunity\.com)/id/([A-Za-z0-9_\-]{2,32})(?![^/?#])",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>Result of interpreting one raw input string.</summary>

@@ -41,6 +41,9 @@ public class PublicWebJobs
         var saved = Assert.Single(DataStore.Load<List<BirthdayEntry>>(Paths.Birthdays));
         Assert.Equal((PublicId, "Public"), (saved.SteamId64, saved.SteamStatus));
         Assert.Equal(5, new WishlistCacheStore().Get(PublicId)?.Items.Count);
+        // An address whose id or vanity runs on is refused, not cut down to another account.
+        Assert.False(SteamIdentityParser.Parse("https://steamcommunity.com/profiles/" + PublicId + "2/").IsValid);
+        Assert.False(SteamIdentityParser.Parse("https://steamcommunity.com/id/gift-public.old/").IsValid);
     }
 
     [Fact]
