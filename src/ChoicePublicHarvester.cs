@@ -39,7 +39,7 @@ public static class ChoicePublicHarvester
             string label = ChoiceCatalog.MonthLabel(slug);
             progress?.Report($"Stahuji Choice {label} ({i + 1}/{slugs.Count})…");
 
-            string? html = await XboxMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl(slug), ct);
+            string? html = await ChoiceMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl(slug), ct);
             if (html == null)
             {
                 // A missing page for a past month counts as "not found" and is recorded as

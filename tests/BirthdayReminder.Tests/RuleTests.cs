@@ -101,10 +101,10 @@ public class RuleTests
     public void PublicReadsFailCleanly()
     {
         Assert.Throws<HttpRequestException>(() => OffUiThread(() => PublicWeb.GetStringAsync("https://example.org/", CancellationToken.None)));
-        Assert.Null(OffUiThread(() => XboxMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl("june-2026"), CancellationToken.None)));
+        Assert.Null(OffUiThread(() => ChoiceMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl("june-2026"), CancellationToken.None)));
         using var cancelled = new CancellationTokenSource();
         cancelled.Cancel();
-        Assert.ThrowsAny<OperationCanceledException>(() => OffUiThread(() => XboxMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl("october-2026"), cancelled.Token)));
+        Assert.ThrowsAny<OperationCanceledException>(() => OffUiThread(() => ChoiceMonthScanner.FetchUrl(ChoiceCatalog.MonthUrl("october-2026"), cancelled.Token)));
         Assert.Equal("cancelled", OffUiThread(() => SteamPublicClient.FetchWishlist(null, "gift-public", cancelled.Token)).State);
         Assert.Equal("invalid_profile", OffUiThread(() => SteamPublicClient.FetchWishlist("123", "not a vanity!", CancellationToken.None)).State);
     }

@@ -1,7 +1,7 @@
 namespace BirthdayReminder;
 
 /// <summary>Downloads one public month page for the Choice harvest.</summary>
-public static class XboxMonthScanner
+public static class ChoiceMonthScanner
 {
     /// <summary>The page text, or null when it cannot be had; a cancelled ct still throws.</summary>
     public static async Task<string?> FetchUrl(string url, CancellationToken ct)
