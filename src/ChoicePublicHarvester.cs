@@ -66,7 +66,7 @@ public static class ChoicePublicHarvester
                 }
                 else
                 {
-                    result.Failures.Add(new ChoiceHarvestFailure(label, "stránka nemá očekávanou strukturu (f29)"));
+                    result.Failures.Add(new ChoiceHarvestFailure(label, "stránka nemá očekávanou strukturu"));
                 }
                 continue;
             }
