@@ -109,7 +109,7 @@ public static partial class SelfTest
         for (int i = 0; i < 13; i++)
             File.WriteAllText(Path.Combine(Paths.BackupsDir, $"birthdays-20260812-120000-{i:D3}-seed.json"), "[]");
         DataStore.PruneBackups();
-        Check(Directory.GetFiles(Paths.BackupsDir, "birthdays-*.json").Length == 10 &&
+        Check(Directory.GetFiles(Paths.BackupsDir, "birthdays-*.json").Length == DataStore.MaxBackups &&
               !File.Exists(Path.Combine(Paths.BackupsDir, "birthdays-20260812-120000-000-seed.json")),
               "storage: backup retention removes the oldest entries");
     }
